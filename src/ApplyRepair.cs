@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using CalteLor;
 
 /// <summary>
 /// Hex SHA-256 of each known package mapped to its expected file count. An unknown hash gives 0.

@@ -15,6 +15,7 @@ using System.Reflection;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using CalteLor;
 
 static class LauncherErrorReport {
     internal static string Save(string directory, string version, string phase, string root, Exception error, out string file) {

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Net;
 using System.IO;
 using System.Threading;
+using CalteLor;
 
 /// <summary>
 /// Chooses where a package or feed is fetched from (storage, CDN mirror, backup web host or drive

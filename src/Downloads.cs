@@ -4,6 +4,8 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Threading;
+using CalteLor;
+using CalteLor.Csharp;
 
 internal static class Downloads {
  internal static void Fetch(Package package, string dest, Transport open, Action<long> progress, CancellationToken token, bool retryResumed = true, DownloadSpeedLimit speedLimit = null, bool retryInterrupted = false, Action<string, long> stage = null, Action<FileStream> cachedLease = null) {

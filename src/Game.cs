@@ -9,6 +9,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
+using CalteLor;
+using CalteLor.Csharp;
 
 internal static class Game {
  const string HashList = "SHA256SUMS.txt";

@@ -15,6 +15,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Timer = System.Windows.Forms.Timer;
+using CalteLor;
+using CalteLor.Csharp;
 
 internal sealed class Launcher : Form {
 	private const string Product = "Co-Op DE";
@@ -939,7 +941,7 @@ internal sealed class Launcher : Form {
 				long available = new DriveInfo(Path.GetPathRoot(full)).AvailableFreeSpace;
 				information.Text = (localFiles ? "Локальные файлы" :
 					"Осталось скачать: " +
-					Bytes(Game.DownloadBytesRemaining(full, feed))) +
+					Bytes(Game.DownloadBytesRemaining(full, feed, null))) +
 					"  ·  Свободно: " + Bytes(available) +
 					"\nНужно с учётом временных файлов: " + Bytes(needed) +
 					(recovery ? "\nПрежние файлы останутся в соседней папке Domino-Recovery." : "");
