@@ -1,0 +1,49 @@
+#!/usr/bin/env bash
+# ./run.sh test: installs what a new machine lacks, builds the launcher and the stand-ins, writes
+# the stand-in release and passes the tests. ./run.sh start: builds and starts the launcher.
+set -euo pipefail
+cd "$(dirname "$0")"
+repo=$(pwd)
+games=/srv/caltelor   # fixed working folder: the launcher's X:\ paths live below it under Mono
+export MONO_IOMAP=all DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
+
+install() {
+  local need=()
+  command -v mono >/dev/null || need+=(mono-devel)
+  [ -e /usr/lib/mono/4.5/System.Windows.Forms.dll ] || need+=(libmono-system-windows-forms4.0-cil)
+  [ -e /usr/lib/mono/4.5/System.Web.dll ] || need+=(libmono-system-web4.0-cil)
+  [ -e /usr/lib/mono/4.5/System.Web.Extensions.dll ] || need+=(libmono-system-web-extensions4.0-cil)
+  command -v Xvfb >/dev/null || need+=(xvfb)
+  if [ ${#need[@]} -gt 0 ]; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+  fi
+}
+
+build() {
+  dotnet build src/CalteLor.csproj -c Release -o build/launcher -nologo -v q
+  for stub in setup game release; do dotnet build stubs/$stub -c Release -o build/stubs/$stub -nologo -v q; done
+  rm -rf build/release
+  mono build/stubs/release/Release.exe build/release build/stubs/setup/GAMMA-COOP-Setup.exe \
+    build/stubs/game/GameStandIn.exe stubs/channel-key.xml
+}
+
+display() {
+  if [ -z "${DISPLAY:-}" ]; then
+    export DISPLAY=:77
+    [ -e /tmp/.X11-unix/X77 ] || { Xvfb :77 -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1; }
+  fi
+}
+
+case "${1:-}" in
+  test)
+    install; build; display
+    dotnet test tests/CalteLor.Tests -nologo -v q
+    ;;
+  start)
+    install; build; display
+    mkdir -p "$games" && cd "$games"
+    exec mono "$repo/build/launcher/CalteLor.exe" "${@:2}"
+    ;;
+  *) echo "usage: ./run.sh test | start" >&2; exit 2 ;;
+esac
