@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # ./run.sh test: installs what a new machine lacks, builds the launcher and the stand-ins, writes
-# the stand-in release and passes the tests. ./run.sh start: builds and starts the launcher.
+# the stand-in release, starts the stand-in storage and passes the tests. ./run.sh start: builds,
+# starts the storage and the launcher. ./run.sh layout: lays out a registered 0.6.2 to update.
 set -euo pipefail
 cd "$(dirname "$0")"
 repo=$(pwd)
@@ -14,6 +15,8 @@ install() {
   [ -e /usr/lib/mono/4.5/System.Web.dll ] || need+=(libmono-system-web4.0-cil)
   [ -e /usr/lib/mono/4.5/System.Web.Extensions.dll ] || need+=(libmono-system-web-extensions4.0-cil)
   command -v Xvfb >/dev/null || need+=(xvfb)
+  command -v nginx >/dev/null || need+=(nginx)
+  [ -e /etc/ca-certificates/update.d/mono-keystore ] || need+=(ca-certificates-mono)
   if [ ${#need[@]} -gt 0 ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
@@ -23,6 +26,10 @@ install() {
 build() {
   dotnet build src/CalteLor.csproj -c Release -o build/launcher -nologo -v q
   for stub in setup game release; do dotnet build stubs/$stub -c Release -o build/stubs/$stub -nologo -v q; done
+  gcc -shared -fPIC -o build/stubs/libwinapi.so stubs/native/winapi.c
+  mkdir -p ~/.mono
+  printf '<configuration>\n  <dllmap dll="kernel32.dll" target="%s"/>\n  <dllmap dll="user32.dll" target="%s"/>\n</configuration>\n' \
+    "$repo/build/stubs/libwinapi.so" "$repo/build/stubs/libwinapi.so" > ~/.mono/config
   rm -rf build/release
   mono build/stubs/release/Release.exe build/release build/stubs/setup/GAMMA-COOP-Setup.exe \
     build/stubs/game/GameStandIn.exe stubs/channel-key.xml
@@ -45,5 +52,9 @@ case "${1:-}" in
     mkdir -p "$games" && cd "$games"
     exec mono "$repo/build/launcher/CalteLor.exe" "${@:2}"
     ;;
-  *) echo "usage: ./run.sh test | start" >&2; exit 2 ;;
+  layout)
+    mkdir -p "$games" && cd "$games"
+    mono "$repo/build/stubs/release/Release.exe" --layout "$repo/build/release" "${2:-C:\Games\Coop}"
+    ;;
+  *) echo "usage: ./run.sh test | start | layout [X:\folder]" >&2; exit 2 ;;
 esac

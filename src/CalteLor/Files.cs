@@ -57,9 +57,11 @@ namespace CalteLor
         {
             // Only drive-letter absolute paths are accepted, so UNC and relative paths are
             // rejected. Paths under 4 characters after trimming, such as "C:", are a drive root
-            // and are refused.
+            // and are refused. Under Mono a full path starts with '/' (Path.GetFullPath keeps an
+            // X:\ path below the working folder), so such a path is accepted there as well.
             if (string.IsNullOrWhiteSpace(value) ||
-                !System.Text.RegularExpressions.Regex.IsMatch(value, @"\A[A-Za-z]:\\"))
+                !System.Text.RegularExpressions.Regex.IsMatch(value, @"\A[A-Za-z]:\\") &&
+                !(Path.DirectorySeparatorChar == '/' && value.StartsWith("/")))
                 throw new ArgumentException("Выбери папку на локальном диске.");
             var path = Path.GetFullPath(value).TrimEnd('\\');
             if (path.Length < 4) throw new ArgumentException("Выбери папку внутри диска.");
