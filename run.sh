@@ -45,7 +45,7 @@ display() {
 case "${1:-}" in
   test)
     install; build; display
-    dotnet test tests/CalteLor.Tests -nologo -v q
+    dotnet test tests/CalteLor.Tests -nologo -v q --logger "console;verbosity=normal"
     ;;
   start)
     install; build; display

@@ -135,10 +135,13 @@ static class Release {
             { "sha256", Hash(data) }, { "unpack_files", 0 }, { "verifies_installation", false } };
     }
 
-    // repair-index.json as RepairIndex reads it: one package a file, named by its hash.
+    // repair-index.json as RepairIndex reads it: one package a file, named by its hash, for the
+    // files that the launcher verifies (not the player's settings).
     static Dictionary<string, object> RepairIndex(IDictionary<string, byte[]> payload, string id) {
         string folder = "repair-" + id.Substring(0, 12) + "/";
-        var files = payload.Where(x => x.Key != "BUILD-ID.txt" && x.Key != "SHA256SUMS.txt").Select(x => new {
+        var skip = new[] { "BUILD-ID.txt", "SHA256SUMS.txt", "Anomaly/appdata/user.ltx", "GAMMA/ModOrganizer.ini",
+            "GAMMA/mods/Complete - Community Expansion Compatibility/gamedata/configs/axr_options.ltx" };
+        var files = payload.Where(x => !skip.Contains(x.Key)).Select(x => new {
             path = x.Key, package = Package(Hash(x.Value), x.Value, Yandex, folder), offset = 0 }).ToArray();
         var index = Text(Json.Serialize(new { schema = 1, build_id = id, files = files, bundle = (object)null }));
         return Package("repair-index.json", index, FirstVds, folder);
