@@ -7,6 +7,7 @@ using System.Net;
 using System.Reflection;
 using System.Threading;
 using CalteLor;
+using CalteLor.Csharp;
 using Xunit;
 
 // These run against the stand-in storage that ./run.sh test starts (stubs/storage.sh).
@@ -30,9 +31,9 @@ public class StorageTests {
     }
 
     static int Update(string root, Feed feed, CancellationToken token, DownloadSpeedLimit limit = null, Action<string, long, long> downloading = null,
-        string localSource = null, Action<string, string> completed = null) {
+        string localSource = null, Action<string, string> completed = null, Action<string, int, int, TimeSpan?, PatchIoSample?> unpacking = null) {
         return Game.InstallOrUpdate(root, feed, Path.Combine(Path.GetDirectoryName(root), "logs"), downloading ?? delegate { }, delegate { }, delegate { },
-            token, null, completed, null, limit, null, null, null, localSource);
+            token, null, completed, unpacking, limit, null, null, null, localSource);
     }
 
     [Fact]
@@ -67,8 +68,11 @@ public class StorageTests {
         Assert.InRange(new FileInfo(part).Length, 1, 1334189);
         long first = -1;
         Stopwatch clock = Stopwatch.StartNew();
-        Assert.Equal(0, Update(root, feed, CancellationToken.None, limit, (name, done, total) => { if (first < 0 && name.EndsWith("-1.bin")) first = done; }));
+        var postInstall = new List<TimeSpan>();
+        Assert.Equal(0, Update(root, feed, CancellationToken.None, limit, (name, done, total) => { if (first < 0 && name.EndsWith("-1.bin")) first = done; },
+            unpacking: (step, done, total, elapsed, activity) => { if (elapsed != null) { postInstall.Add(elapsed.Value); Assert.Null(activity); } }));
         Assert.True(first > 8192, "the resumed download starts at the kept part");
+        Assert.NotEmpty(postInstall);
         Assert.True(clock.Elapsed.TotalSeconds > (feed.Latest.PatchPackages.Sum(x => x.size) - first) / 2000000.0 * 0.7);
         Assert.Equal("0.6.3", Game.Identify(root, feed).version);
         Assert.False(Directory.Exists(cache));
