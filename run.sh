@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # ./run.sh test: installs what a new machine lacks, builds the launcher and the stand-ins, writes
 # the stand-in release, starts the stand-in storage and passes the tests. ./run.sh start: builds,
-# starts the storage and the launcher. ./run.sh layout: lays out a registered 0.6.2 to update.
+# starts the storage and the launcher; with PUBLISH_LAUNCHER=<a.b.c.d> the channel offers a newer
+# launcher built from this source. ./run.sh layout: lays out a registered 0.6.2 to update.
 set -euo pipefail
 cd "$(dirname "$0")"
 repo=$(pwd)
@@ -30,9 +31,15 @@ build() {
   mkdir -p ~/.mono
   printf '<configuration>\n  <dllmap dll="kernel32.dll" target="%s"/>\n  <dllmap dll="user32.dll" target="%s"/>\n</configuration>\n' \
     "$repo/build/stubs/libwinapi.so" "$repo/build/stubs/libwinapi.so" > ~/.mono/config
+  local newer=()
+  if [ -n "${PUBLISH_LAUNCHER:-}" ]; then
+    dotnet build src/CalteLor.csproj -c Release -p:Version="$PUBLISH_LAUNCHER" -o build/launcher-next -nologo -v q
+    newer=(build/launcher-next/CalteLor.exe)
+  fi
   rm -rf build/release
   mono build/stubs/release/Release.exe build/release build/stubs/setup/GAMMA-COOP-Setup.exe \
-    build/stubs/game/GameStandIn.exe stubs/channel-key.xml
+    build/stubs/game/GameStandIn.exe stubs/channel-key.xml "${newer[@]}"
+  stubs/storage.sh build/release build/storage
 }
 
 display() {
@@ -44,6 +51,7 @@ display() {
 
 case "${1:-}" in
   test)
+    export PUBLISH_LAUNCHER=${PUBLISH_LAUNCHER:-0.1.1.0}
     install; build; display
     dotnet test tests/CalteLor.Tests -nologo -v q --logger "console;verbosity=normal"
     ;;
