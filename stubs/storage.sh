@@ -11,7 +11,7 @@ release=$(realpath "$1"); mkdir -p "$2"; state=$(realpath "$2")
 hosts="firsts3.ru releases-backup.example storage.yandexcloud.net cdn.releases.example drive.usercontent.google.com drive.google.com stats.releases.example"
 
 if [ ! -e "$state/server.crt" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=CalteLor stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=CalteLor stand-in CA $(date +%s)" \
     -keyout "$state/ca.key" -out "$state/ca.crt" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=firsts3.ru" -keyout "$state/server.key" -out "$state/server.csr" 2>/dev/null
   printf 'subjectAltName=%s\n' "$(for h in $hosts; do printf 'DNS:%s,' "$h"; done | sed 's/,$//')" > "$state/san.ext"
