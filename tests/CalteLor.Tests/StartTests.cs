@@ -6,6 +6,9 @@ using System.Windows.Forms;
 using CalteLor;
 using Xunit;
 
+// libgdiplus under Mono is not safe to use from two test threads at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class StartTests {
     internal static T Call<T>(Type type, string name, params object[] args) {
         return (T)type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
