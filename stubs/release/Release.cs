@@ -33,6 +33,7 @@ static class Release {
         Directory.CreateDirectory(output);
         byte[] setup = File.ReadAllBytes(args[1]), game = File.ReadAllBytes(args[2]);
         string key = File.ReadAllText(args[3]);
+        key = key.Substring(key.IndexOf("<RSAKeyValue>", StringComparison.Ordinal));   // after its comment
 
         var files = new SortedDictionary<string, byte[]>(StringComparer.Ordinal) {
             { "Anomaly/db/base.db0", Noise("base", 600000) },

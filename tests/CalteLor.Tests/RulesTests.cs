@@ -101,7 +101,8 @@ public class FeedRulesTests {
         byte[] bytes = Files.Utf8.GetBytes(payload);
         using (var rsa = new RSACryptoServiceProvider()) {
             rsa.PersistKeyInCsp = false;
-            rsa.FromXmlString(File.ReadAllText(Path.Combine(ReleaseToolTests.Repository(), "stubs", "channel-key.xml")));
+            string key = File.ReadAllText(Path.Combine(ReleaseToolTests.Repository(), "stubs", "channel-key.xml"));
+            rsa.FromXmlString(key.Substring(key.IndexOf("<RSAKeyValue>", StringComparison.Ordinal)));
             return Files.Utf8.GetBytes(Feed.Json.Serialize(new { payload = Convert.ToBase64String(bytes),
                 signature = Convert.ToBase64String(rsa.SignData(bytes, CryptoConfig.MapNameToOID("SHA256"))) }));
         }
