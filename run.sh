@@ -45,7 +45,7 @@ build() {
 display() {
   if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:77
-    if ! kill -0 "$(tr -d ' ' < /tmp/.X77-lock 2>/dev/null)" 2>/dev/null; then
+    if ! kill -0 "$(tr -d ' ' 2>/dev/null < /tmp/.X77-lock)" 2>/dev/null; then
       rm -f /tmp/.X77-lock /tmp/.X11-unix/X77
       Xvfb :77 -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1
     fi
