@@ -14,7 +14,7 @@ public class DownloadRulesTests {
         url = "https://storage.yandexcloud.net/quabeno/part.bin" };
 
     static string Destination() {
-        return Path.Combine(Path.GetTempPath(), "caltelor-" + Guid.NewGuid().ToString("N"), "part.bin");
+        return Path.Combine(ReleaseToolTests.TempFolder(), "part.bin");
     }
 
     static Transfer Answer(long offset, int status, string range = null, byte[] body = null) {
@@ -132,7 +132,6 @@ public class FeedRulesTests {
 }
 
 public class GameRulesTests {
-    static string Folder() { return Path.Combine(Path.GetTempPath(), "caltelor-" + Guid.NewGuid().ToString("N")); }
 
     [Fact]
     public void ReleasePathsAndLocalFoldersRefuseUnsafeForms() {
@@ -147,11 +146,11 @@ public class GameRulesTests {
         Feed feed = Feed.Read(File.ReadAllBytes(Path.Combine(ReleaseToolTests.Repository(), "build", "release", "domino-channel.json")),
             StartTests.Resource("channel-public.xml"));
         bool recover;
-        string foreign = Folder();
+        string foreign = ReleaseToolTests.TempFolder();
         Directory.CreateDirectory(foreign);
         File.WriteAllText(Path.Combine(foreign, "notes.txt"), "mine");
         Assert.Throws<InvalidDataException>(() => Game.InspectInstallTarget(foreign, feed, null, out recover));
-        string empty = Folder(), registered = Folder();
+        string empty = ReleaseToolTests.TempFolder(), registered = ReleaseToolTests.TempFolder();
         Assert.Null(Game.InspectInstallTarget(empty, feed, null, out recover));
         Assert.Throws<IOException>(() => Game.InspectInstallTarget(empty, feed, registered, out recover));
         string installed = StorageTests.Installed062();
@@ -184,7 +183,7 @@ public class GameRulesTests {
 
     [Fact]
     public void SetupProgressCountsOnlyExactMarkerLinesAppendedSinceTheLastPoll() {
-        string log = Path.Combine(Folder() + ".log");
+        string log = ReleaseToolTests.TempFolder() + ".log";
         var progress = new InnoInstallProgress();
         File.WriteAllText(log, "2026-08-01 00:00:00.000   Successfully installed the file.\n" +
             "2026-08-01 00:00:00.000   Successfully installed the file. extra\n2026-08-01 00:00:00.000   Successfully installed");
@@ -201,7 +200,7 @@ public class StatisticsRulesTests {
         foreach (string address in new[] { "http://stats.releases.example/install-completed", "https://stats.releases.example/other",
             "https://stats.releases.example:8443/install-completed", "https://stats.releases.example/install-completed?x=1" })
             Assert.Throws<ArgumentException>(() => new InstallStatistics(Path.GetTempPath(), address));
-        string data = Path.Combine(Path.GetTempPath(), "caltelor-" + Guid.NewGuid().ToString("N"));
+        string data = ReleaseToolTests.TempFolder();
         var sent = new List<string>();
         bool online = false;
         var statistics = new InstallStatistics(data, "https://stats.releases.example/install-completed", (uri, body) => {

@@ -22,7 +22,7 @@ public class SelfUpdateTests {
 
     [Fact]
     public void ReplacesTheLauncherWithTheSignedNewerBuildAndClearsTheDownload() {
-        string data = Path.Combine(Path.GetTempPath(), "caltelor-" + Guid.NewGuid().ToString("N"));
+        string data = ReleaseToolTests.TempFolder();
         string target = Installed(Path.Combine(data, "app"), "launcher");
         Assert.True(LauncherSelfUpdate.Available(Newer, VersionOf(target)));
         string cached = Path.Combine(data, "self-update", Newer.package.sha256, "CalteLor.exe");
@@ -38,7 +38,7 @@ public class SelfUpdateTests {
 
     [Fact]
     public void RefusesAFileThatDiffersFromTheReleaseAndALauncherAlreadyAtItsVersion() {
-        string folder = Path.Combine(Path.GetTempPath(), "caltelor-" + Guid.NewGuid().ToString("N"));
+        string folder = ReleaseToolTests.TempFolder();
         string target = Installed(Path.Combine(folder, "old"), "launcher"), newer = Installed(Path.Combine(folder, "new"), "launcher-next");
         Action<string> launch = path => throw new InvalidOperationException("no launch on a refusal");
         Assert.Throws<InvalidDataException>(() => LauncherSelfUpdate.Replace(target, target, Newer, launch));

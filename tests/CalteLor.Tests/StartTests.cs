@@ -32,6 +32,8 @@ public class StartTests {
 }
 
 public class ReleaseToolTests {
+    internal static string TempFolder() { return Path.Combine(Path.GetTempPath(), "caltelor-" + Guid.NewGuid().ToString("N")); }
+
     internal static string Repository() {
         string folder = AppDomain.CurrentDomain.BaseDirectory;
         while (!Directory.Exists(Path.Combine(folder, "stubs"))) folder = Path.GetDirectoryName(folder);

@@ -24,7 +24,7 @@ public class StorageTests {
 
     // An installed 0.6.2, laid out by its own patch setup into an empty folder.
     internal static string Installed062() {
-        string root = Path.Combine(Path.GetTempPath(), "caltelor-" + Guid.NewGuid().ToString("N"), "Coop");
+        string root = Path.Combine(ReleaseToolTests.TempFolder(), "Coop");
         using (Process setup = Process.Start(new ProcessStartInfo(Path.Combine(Release, "GAMMA-COOP-Update-0.6.2.exe"), "/DIR=\"" + root + "\"") { UseShellExecute = false }))
             setup.WaitForExit();
         return root;
