@@ -8,7 +8,7 @@ using CalteLor;
 using Xunit;
 
 public class GameTests {
-    static readonly Feed Served = Feed.Read(File.ReadAllBytes(Path.Combine(ReleaseToolTests.Repository(), "build", "release", "domino-channel.json")),
+    internal static readonly Feed Served = Feed.Read(File.ReadAllBytes(Path.Combine(ReleaseToolTests.Repository(), "build", "release", "domino-channel.json")),
         StartTests.Resource("channel-public.xml"));
 
     [Fact]

@@ -143,8 +143,7 @@ public class GameRulesTests {
 
     [Fact]
     public void AnInstallTargetMustBeEmptyKnownOrTheRegisteredFolder() {
-        Feed feed = Feed.Read(File.ReadAllBytes(Path.Combine(ReleaseToolTests.Repository(), "build", "release", "domino-channel.json")),
-            StartTests.Resource("channel-public.xml"));
+        Feed feed = GameTests.Served;
         bool recover;
         string foreign = ReleaseToolTests.TempFolder();
         Directory.CreateDirectory(foreign);

@@ -8,8 +8,7 @@ using Xunit;
 // ./run.sh test publishes a launcher built from this source as 0.1.1.0 in the stand-in channel.
 public class SelfUpdateTests {
     static readonly string Repository = ReleaseToolTests.Repository();
-    static readonly LauncherRelease Newer = Feed.Read(DownloadSource.ReadFeed(StartTests.Resource("channel-address.txt").Trim(), CancellationToken.None),
-        StartTests.Resource("channel-public.xml")).launcher;
+    static readonly LauncherRelease Newer = StorageTests.Served().launcher;
 
     static string Installed(string folder, string build) {
         Directory.CreateDirectory(folder);

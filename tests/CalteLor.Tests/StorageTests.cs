@@ -16,7 +16,7 @@ public class StorageTests {
     static readonly string Key = StartTests.Resource("channel-public.xml");
     static readonly Feed Embedded = Feed.Read(StartTests.Call<byte[]>(typeof(Launcher), "Resource", "domino-channel.json"), Key);
 
-    static Feed Served() {
+    internal static Feed Served() {
         Feed feed = Feed.Read(DownloadSource.ReadFeed(StartTests.Resource("channel-address.txt").Trim(), CancellationToken.None), Key);
         feed.RequireContinuationOf(Embedded);
         return feed;
