@@ -430,7 +430,7 @@ internal static class Game {
  // Оставшийся объём загрузки учитывает уже докачанные части; готовые файлы не считаются.
  internal static long DownloadBytesRemaining(string root, Feed feed, Build current) {
   long total=0;
-  if(current==null) foreach(Package p in feed.core) total+=Remaining(Cache(root,"0036a643200464c6761440ca14ed458070376250f8d7c9caa949f8b74ad22fcf"),p);
+  if(current==null) foreach(Package p in feed.core) total+=Remaining(Cache(root,Feed.BaseId),p);
   foreach(Build b in Pending(feed,current)) foreach(Package p in b.PatchPackages) total+=Remaining(Cache(root,b.id),p);
   return total;
  }
@@ -489,7 +489,7 @@ internal static class Game {
   // This check applies only when temp is on another drive. Otherwise line 347 already counts the
   // extra space.
   if(stagingNeed>0 && !String.Equals(systemTempDrive,Path.GetPathRoot(root),StringComparison.OrdinalIgnoreCase) && new DriveInfo(systemTempDrive).AvailableFreeSpace<stagingNeed+StagingMargin) throw new IOException("На диске "+systemTempDrive+" нужно около "+Math.Ceiling((stagingNeed+StagingMargin)/1e9)+" ГБ для временных файлов распаковки.");
-  string coreCache = fresh ? Cache(root,"0036a643200464c6761440ca14ed458070376250f8d7c9caa949f8b74ad22fcf") : null;
+  string coreCache = fresh ? Cache(root,Feed.BaseId) : null;
   string[] patchCaches = pending.Select(build=>Cache(root,build.id)).ToArray();
   long totalBytes=DownloadBytes(feed,current); long doneBytes=0;
   if(localSource!=null) {
@@ -519,7 +519,7 @@ internal static class Game {
     // leased. A failed download therefore leaves it untouched, and the check repeats just before
     // the move.
     if(registeredTarget) prepare=delegate { bool wasTarget; InspectInstallTarget(root,feed,RegisteredRoot(),out wasTarget,interruptedRoot); if(!wasTarget) throw new IOException("Папка игры изменилась во время проверки архивов."); string quarantine=PreserveIncompleteRoot(root); if(preservedRoot!=null) preservedRoot(quarantine); };
-    RunSetup(root,coreCache,feed.core,"GAMMA-COOP-Install.exe",logs,"Распаковка базовой игры","Настройка игры",applying,unpacking,held,prepare);
+    RunSetup(root,coreCache,feed.core,Feed.CoreExe,logs,"Распаковка базовой игры","Настройка игры",applying,unpacking,held,prepare);
     RequireIdentity(root,feed.builds[0]);
    }
    for(int i=0;i<pending.Length;i++) {
@@ -543,11 +543,11 @@ internal static class Game {
  // Вызывается после проверки установленной версии: удаляет архивы базы и всех выпусков до неё.
  internal static int ClearVerifiedCache(string root, Feed feed, Build verified) {
   RequireIdentity(root,verified); int index=Array.FindIndex(feed.builds,x=>x.id==verified.id); if(index<0)throw new InvalidDataException("Неизвестный выпуск для очистки кеша.");
-  int failures=ClearGroup(Cache(root,"0036a643200464c6761440ca14ed458070376250f8d7c9caa949f8b74ad22fcf"),feed.core);
+  int failures=ClearGroup(Cache(root,Feed.BaseId),feed.core);
   // The loop starts at 1 because builds[0] comes from the core archives, which were cleared above.
   for(int i=1;i<=index;i++){Build build=feed.builds[i];failures+=ClearGroup(Cache(root,build.id),build.PatchPackages);}
   failures+=ClearRepairCache(root,verified);
-  failures+=RemoveEmptyCacheDirectory(Path.GetDirectoryName(Cache(root,"0036a643200464c6761440ca14ed458070376250f8d7c9caa949f8b74ad22fcf")));
+  failures+=RemoveEmptyCacheDirectory(Path.GetDirectoryName(Cache(root,Feed.BaseId)));
   return failures;
  }
 
@@ -589,7 +589,7 @@ internal static class Game {
    HashSet<string> previousReports=SetupReports(root);
    applying(unpackStep);
    using (Process p=Process.Start(new ProcessStartInfo(Files.Under(folder,exe),args){UseShellExecute=false,WorkingDirectory=folder}))
-   using (PatchActivity activity = unpacking!=null && exe!="GAMMA-COOP-Install.exe" ? new PatchActivity() : null) {
+   using (PatchActivity activity = unpacking!=null && exe!=Feed.CoreExe ? new PatchActivity() : null) {
     if(unpacking==null) p.WaitForExit();
     else {
      InnoInstallProgress innoProgress=new InnoInstallProgress();
