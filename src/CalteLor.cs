@@ -96,7 +96,7 @@ sealed class GameSettings {
             FrameLimit = Value(user, "r__framelimit", "0"),
             Effects = Value(user, "snd_volume_eff", "1"),
             Music = Value(user, "snd_volume_music", "1"),
-            Vram = Regex.IsMatch(section, @"(?im)^[ \t]*complete_vram4/general/enabled[ \t]*=[ \t]*(?:true|on|1)[ \t]*(?:;[^\r\n]*)?\r?$")
+            Vram = Regex.IsMatch(section, @"(?im)^[ \t]*" + VramKey + @"[ \t]*=[ \t]*(?:true|on|1)[ \t]*(?:;[^\r\n]*)?\r?$")
         };
     }
 
@@ -443,8 +443,8 @@ static class LauncherSelfUpdate {
             throw new ArgumentException("Неверный запуск обновления лаунчера.");
         string channelPath = Files.Under(data, "last-channel.json");
         Files.NoLinks(channelPath, null);
-        // The signed channel file is limited to 256 KiB (262144 bytes).
-        if (!File.Exists(channelPath) || new FileInfo(channelPath).Length > 262144)
+        // The signed channel file is limited to Feed.MaxBytes (256 KiB).
+        if (!File.Exists(channelPath) || new FileInfo(channelPath).Length > Feed.MaxBytes)
             throw new IOException("Не найден подписанный канал обновления лаунчера.");
         LauncherRelease release = Feed.Read(File.ReadAllBytes(channelPath), publicKey).launcher;
         Verify(self, release);

@@ -58,7 +58,7 @@ internal static class DownloadSource {
   // Manifest mode gives up on HTML pages with no confirmation step, and the feed body is capped at
   // 256 KiB.
   using (Transfer send = Open(uri, 0, token, null, true))
-   return Files.ReadBounded(send.stream, 256 * 1024);
+   return Files.ReadBounded(send.stream, Feed.MaxBytes);
  }
  private static Uri FirstVdsBackup(Uri address) {
   if (address.Host != FirstVdsHost || !address.AbsolutePath.StartsWith(ReleaseBucket + "/", StringComparison.Ordinal)) return null;

@@ -44,7 +44,7 @@ internal sealed class Launcher : Form {
 		Application.SetCompatibleTextRenderingDefault(false);
 		// The self-update helper runs before the single-instance mutex. It must be able to start
 		// while the old launcher still holds the mutex.
-		if (args.Length > 0 && args[0] == "--apply-launcher-update") {
+		if (args.Length > 0 && args[0] == LauncherSelfUpdate.ApplyFlag) {
 			try {
 				LauncherSelfUpdate.RunHelper(args, Application.ExecutablePath, DataDirectory, Files.Utf8.GetString(Resource("channel-public.xml")));
 			} catch (Exception exception) {
@@ -58,7 +58,7 @@ internal sealed class Launcher : Form {
 			catch (AbandonedMutexException) { owns = true; }
 			if (!owns) { MessageBox.Show("Лаунчер уже открыт.", Product); return; }
 			// The skip flag is honoured only when it is the sole argument.
-			try { Application.Run(new Launcher(false) { skipLauncherUpdate = args.Length == 1 && args[0] == "--skip-launcher-update" }); }
+			try { Application.Run(new Launcher(false) { skipLauncherUpdate = args.Length == 1 && args[0] == LauncherSelfUpdate.SkipFlag }); }
 			catch (Exception exception) { MessageBox.Show(exception.Message, Product, MessageBoxButtons.OK, MessageBoxIcon.Error); }
 			finally { instance.ReleaseMutex(); }
 		}
@@ -121,7 +121,7 @@ internal sealed class Launcher : Form {
 		settings = preview ? new LauncherSettings() : LoadSettings();
 		// The limit is clamped to 0–1000 MB/s. This keeps the byte rate in UpdateDownloadSpeed
 		// within an int (1000 × 1 000 000 fits).
-		settings.downloadLimitMb = Math.Max(0, Math.Min(1000, settings.downloadLimitMb));
+		settings.downloadLimitMb = Math.Max(0, Math.Min(MaxDownloadLimitMb, settings.downloadLimitMb));
 		string statsEndpoint = Files.Utf8.GetString(Resource("stats-endpoint.txt")).Trim();
 		// Statistics exist only when an endpoint resource is present and not in preview. Every use
 		// checks for null.
@@ -1347,7 +1347,7 @@ internal sealed class Launcher : Form {
 	private Feed Cached() {
 		try {
 			string path = Files.Under(data, "last-channel.json"); Files.NoLinks(path);
-			if (File.Exists(path) && new FileInfo(path).Length <= 256 * 1024) {
+			if (File.Exists(path) && new FileInfo(path).Length <= Feed.MaxBytes) {
 				Feed cached = Feed.Read(File.ReadAllBytes(path), publicKey);
 				// A cached feed must continue the embedded one. Any listed read, signature or
 				// continuity failure falls back to the embedded feed.
