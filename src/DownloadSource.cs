@@ -57,8 +57,8 @@ internal static class DownloadSource {
  private static byte[] ReadStorageFeed(Uri uri, CancellationToken token) {
   // Manifest mode gives up on HTML pages with no confirmation step, and the feed body is capped at
   // 256 KiB.
-  using (Transfer send = Open(uri, 0, token, null, true))
-   return Files.ReadBounded(send.stream, Feed.MaxBytes);
+  using (Transfer transfer = Open(uri, 0, token, null, true))
+   return Files.ReadBounded(transfer.stream, Feed.MaxBytes);
  }
  private static Uri FirstVdsBackup(Uri address) {
   if (address.Host != FirstVdsHost || !address.AbsolutePath.StartsWith(ReleaseBucket + "/", StringComparison.Ordinal)) return null;

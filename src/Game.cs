@@ -476,7 +476,7 @@ internal static class Game {
 
  internal static int InstallOrUpdate(string root, Feed feed, string logs, Action<string,long,long> downloading, Action<string> applying, Action<int,int> checking, CancellationToken token, Action<string> beginFresh=null, Action<string,string> completedInstall=null, Action<string,int,int,TimeSpan?,PatchIoSample?> unpacking=null, DownloadSpeedLimit speedLimit=null, Action<string,string,long,long> downloadStage=null, Action<string> preservedRoot=null, string interruptedRoot=null, string localSource=null) {
   RequireClosed();
-  bool registeredTarget; Build current=InspectInstallTarget(root,feed,RegisteredRoot(),out registeredTarget,interruptedRoot);
+  bool recover; Build current=InspectInstallTarget(root,feed,RegisteredRoot(),out recover,interruptedRoot);
   bool fresh=(current==null); if(fresh) ValidateFreshPath(root);
   long requiredFree=SpaceNeeded(root,feed,current,localSource!=null);
   // The size is shown in decimal gigabytes, rounded up.
@@ -511,14 +511,14 @@ internal static class Game {
    token.ThrowIfCancellationRequested(); RequireClosed();
    // After the downloads the target is inspected again. A change in its registration or build
    // means it was modified meanwhile, and nothing is installed.
-   bool registeredAfter; Build currentAfter=InspectInstallTarget(root,feed,RegisteredRoot(),out registeredAfter,interruptedRoot); if(registeredAfter!=registeredTarget || (currentAfter==null?null:currentAfter.id)!=(current==null?null:current.id)) throw new IOException("Папка игры изменилась во время загрузки.");
+   bool recoverAfter; Build currentAfter=InspectInstallTarget(root,feed,RegisteredRoot(),out recoverAfter,interruptedRoot); if(recoverAfter!=recover || (currentAfter==null?null:currentAfter.id)!=(current==null?null:current.id)) throw new IOException("Папка игры изменилась во время загрузки.");
    Files.NoLinks(logs); Directory.CreateDirectory(logs);
    if(fresh) {
     Action prepare=null;
     // A registered partial folder is moved aside only at this point, after the archives are
     // leased. A failed download therefore leaves it untouched, and the check repeats just before
     // the move.
-    if(registeredTarget) prepare=delegate { bool wasTarget; InspectInstallTarget(root,feed,RegisteredRoot(),out wasTarget,interruptedRoot); if(!wasTarget) throw new IOException("Папка игры изменилась во время проверки архивов."); string quarantine=PreserveIncompleteRoot(root); if(preservedRoot!=null) preservedRoot(quarantine); };
+    if(recover) prepare=delegate { bool stillRecover; InspectInstallTarget(root,feed,RegisteredRoot(),out stillRecover,interruptedRoot); if(!stillRecover) throw new IOException("Папка игры изменилась во время проверки архивов."); string quarantine=PreserveIncompleteRoot(root); if(preservedRoot!=null) preservedRoot(quarantine); };
     RunSetup(root,coreCache,feed.core,Feed.CoreExe,logs,"Распаковка базовой игры","Настройка игры",applying,unpacking,held,prepare);
     RequireIdentity(root,feed.builds[0]);
    }
