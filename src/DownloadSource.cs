@@ -156,7 +156,7 @@ internal static class DownloadSource {
    // Compression is refused because byte offsets and Content-Length must match the raw package for
    // resume and size checks.
    if (drive == null) request.Headers[HttpRequestHeader.AcceptEncoding] = "identity";
-   if (offset > 0) request.AddRange((long)offset);
+   if (offset > 0) request.AddRange(offset);
    // Cancelling aborts the request, so a blocking GetResponse or Read returns promptly.
    IDisposable cancellation = token.Register(request.Abort);
    HttpWebResponse response = null; bool owned = false;
@@ -184,14 +184,13 @@ internal static class DownloadSource {
     if (!String.IsNullOrEmpty(response.ContentEncoding) && response.ContentEncoding != "identity")
      throw new IOException(source + " вернул неожиданный формат передачи.");
     owned = true;
-    var owner = response;
     return new Transfer(status, response.Headers["Content-Range"], response.ContentLength, response.GetResponseStream(), delegate() {
-     owner.Dispose(); cancellation.Dispose();
+     response.Dispose(); cancellation.Dispose();
     });
    } catch (WebException exception) {
     token.ThrowIfCancellationRequested();
     using (HttpWebResponse failed = exception.Response as HttpWebResponse) {
-     int? status = failed == null ? (int?)null : (int)failed.StatusCode;
+     int? status = failed == null ? null : (int)failed.StatusCode;
      string retryAfter = failed == null ? null : failed.Headers["Retry-After"];
      // Backoff for the first two attempts is 500 ms, then 1000 ms. A CDN 403 is treated as
      // temporary.

@@ -599,7 +599,7 @@ internal static class Game {
      int lastSecond=-1; Stopwatch phase=new Stopwatch(); if(total>0) unpacking(unpackStep,0,total,null,null);
      // The first phase reports extracted files. Once extraction has finished, the post-install
      // phase reports once per second with elapsed time and I/O samples.
-     while(!p.WaitForExit(500)) { int extracted=innoProgress.Poll(log); if(innoProgress.Extracted) { if(!phase.IsRunning)phase.Start(); int second=(int)phase.Elapsed.TotalSeconds; if(second!=lastSecond) { TimeSpan elapsed=phase.Elapsed; PatchIoSample? sample=activity!=null ? activity.Poll(p.Id,elapsed) : (PatchIoSample?)null; unpacking(postInstallStep,extracted,total,elapsed,sample); lastSecond=second; } } else if(extracted!=last) { unpacking(unpackStep,extracted,total,null,null); last=extracted; } }
+     while(!p.WaitForExit(500)) { int extracted=innoProgress.Poll(log); if(innoProgress.Extracted) { if(!phase.IsRunning)phase.Start(); int second=(int)phase.Elapsed.TotalSeconds; if(second!=lastSecond) { TimeSpan elapsed=phase.Elapsed; PatchIoSample? sample=activity!=null ? activity.Poll(p.Id,elapsed) : null; unpacking(postInstallStep,extracted,total,elapsed,sample); lastSecond=second; } } else if(extracted!=last) { unpacking(unpackStep,extracted,total,null,null); last=extracted; } }
     }
     // Only error reports created during this run are used, so old reports are not shown as the
     // cause.

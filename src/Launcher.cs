@@ -1423,7 +1423,7 @@ internal sealed class Launcher : Form {
 			}
 			if (!stop && installed == null)
 				{ result.Text = recoverInstall ? "Предыдущая установка прервалась" : updateError ? "Лаунчер не обновился" : "Доступна версия " + feed.Latest.version; SetProgress(recoverInstall ? "ПРОДОЛЖИТЬ УСТАНОВКУ" : "ГОТОВО К УСТАНОВКЕ", recoverInstall ? "Прежние файлы останутся в соседней папке Domino-Recovery." : (problem ?? "Выбери папку, чтобы скачать и установить сборку."), null); }
-			else if (!stop) { update = online && installed.id != feed.Latest.id; verifyInterrupted = blocked; result.Text = blocked ? "Нужна проверка файлов" : updateError ? "Лаунчер не обновился" : update ? "Доступна версия " + feed.Latest.version : "Версия " + installed.version + (online ? " актуальна" : " · офлайн"); SetProgress(blocked ? "ТРЕБУЕТСЯ ПРОВЕРКА ФАЙЛОВ" : update ? "ДОСТУПНО ОБНОВЛЕНИЕ " + feed.Latest.version : (online ? "ИГРА ГОТОВА" : "АВТОНОМНЫЙ РЕЖИМ"), blocked ? "Предыдущая установка прервалась. Проверь файлы через меню." : (problem ?? ""), !blocked && !update ? 1 : (double?)null); }
+			else if (!stop) { update = online && installed.id != feed.Latest.id; verifyInterrupted = blocked; result.Text = blocked ? "Нужна проверка файлов" : updateError ? "Лаунчер не обновился" : update ? "Доступна версия " + feed.Latest.version : "Версия " + installed.version + (online ? " актуальна" : " · офлайн"); SetProgress(blocked ? "ТРЕБУЕТСЯ ПРОВЕРКА ФАЙЛОВ" : update ? "ДОСТУПНО ОБНОВЛЕНИЕ " + feed.Latest.version : (online ? "ИГРА ГОТОВА" : "АВТОНОМНЫЙ РЕЖИМ"), blocked ? "Предыдущая установка прервалась. Проверь файлы через меню." : (problem ?? ""), !blocked && !update ? 1 : null); }
 		}, "ПРОВЕРКА ОБНОВЛЕНИЙ");
 		if (launcherUpdate) { if (!IsDisposed) Close(); return; }
 		if (!automatic || shutting) return;
@@ -1526,7 +1526,7 @@ internal sealed class Launcher : Form {
 				.ToString("N0", Russian);
 			string counted = total > 0 ? shownDone + " из " + total.ToString("N0", Russian) + " файлов" :
 				"Распаковано файлов — " + shownDone;
-			double? progress = total <= 0 ? (double?)null :
+			double? progress = total <= 0 ? null :
 				(done >= total ? 1 : Math.Min(.99, done / (double)total));
 			SetProgress(label.ToUpperInvariant(), counted, progress, true);
 		}));
