@@ -4,9 +4,6 @@ using System.IO;
 using System.Text;
 using CalteLor;
 
-/// <summary>
-/// Hex SHA-256 of each known package mapped to its expected file count. An unknown hash gives 0.
-/// </summary>
 internal sealed class GameFile { internal string path, sha; }
 
 internal sealed class RepairFile {
@@ -26,6 +23,9 @@ internal sealed class InnoInstallProgress {
  private const int TimestampLength = 23;
  private static readonly byte[] CompletedLine = Encoding.ASCII.GetBytes("   Successfully installed the file.");
  private static readonly byte[] ExtractedLine = Encoding.ASCII.GetBytes("   Installation process succeeded.");
+ /// <summary>
+ /// Hex SHA-256 of each known package mapped to its expected file count. An unknown hash gives 0.
+ /// </summary>
  private static readonly Dictionary<string, int> PackageFiles = new Dictionary<string, int>(StringComparer.Ordinal) {
   { "512ad7f90013fc55e124e9b69a4d5597b88436e1729002828eea651759ed66c1", 89082 },
   { "233ab1a32718ed228d1b6ee5b9d63e38fbd0d01f5c4a3ab1727a40eb97dcd24b", 18 },

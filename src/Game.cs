@@ -452,7 +452,7 @@ internal static class Game {
 
  internal static IEnumerable<Build> Pending(Feed feed, Build current) {
   // With no current build the chain starts at builds[0] and yields from builds[1]. builds[0] is
-  // what the core setup produces, which is why line 428 checks the result against it.
+  // what the core setup produces, which is why InstallOrUpdate checks the result against it.
   int start=current==null ? 0 : Array.FindIndex(feed.builds,x=>x.id==current.id);
   if(start<0)throw new InvalidDataException("Эту версию нельзя обновить из выбранного канала.");
   for(int i=start+1;i<feed.builds.Length;i++) {
@@ -486,8 +486,8 @@ internal static class Game {
   // room for the largest patch plus a margin.
   long stagingNeed=pending.DefaultIfEmpty().Max(x=>x==null ? 0 : x.patch_expanded_bytes);
   string systemTempDrive=Path.GetPathRoot(Path.GetTempPath());
-  // This check applies only when temp is on another drive. Otherwise line 347 already counts the
-  // extra space.
+  // This check applies only when temp is on another drive. Otherwise SpaceNeeded already counts
+  // the extra space.
   if(stagingNeed>0 && !String.Equals(systemTempDrive,Path.GetPathRoot(root),StringComparison.OrdinalIgnoreCase) && new DriveInfo(systemTempDrive).AvailableFreeSpace<stagingNeed+StagingMargin) throw new IOException("На диске "+systemTempDrive+" нужно около "+Math.Ceiling((stagingNeed+StagingMargin)/1e9)+" ГБ для временных файлов распаковки.");
   string coreCache = fresh ? Cache(root,Feed.BaseId) : null;
   string[] patchCaches = pending.Select(build=>Cache(root,build.id)).ToArray();
